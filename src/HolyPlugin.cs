@@ -92,6 +92,7 @@ namespace HolyHolyHoly {
             IL.RoR2.CharacterMaster.OnBodyStart -= Batchify;
             sprintHook?.Dispose();
             recalcHook?.Dispose();
+            recalcHook = null;   // a later run's Refresh mustn't apply it again
             RsapiCompat.Unload();
             ready = false;
         }
