@@ -63,7 +63,7 @@ internal static class RecalcPatcher
 
     public static void RunStaticConstructors()
     {
-        foreach (var type in touched)
+        foreach (var type in touched.ToArray())
         {
             if (type.ContainsGenericParameters) continue;
             // one that throws throws again where the game uses the type, on the main thread

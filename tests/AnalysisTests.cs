@@ -39,29 +39,31 @@ public class AnalysisTests
     public void AnalyzerFindsWhatIsUnsafeOnAWorker(string method, int maxDepth, string reason)
     {
         var analyzer = new NativeAnalyzer { MaxDepth = maxDepth };
-        var verdict = analyzer.Analyze(typeof(AnalysisTests).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static));
+        var verdict = analyzer.Analyze(Method(method));
         Assert.Equal(reason != null, verdict.Unsafe);
         Assert.Equal(reason, verdict.Reason);
     }
 
-    public static void Callee() { }
-    public static void Prefix() => shared++;
+    static MethodInfo Method(string name) => typeof(AnalysisTests).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
+
+    static void Callee() { }
+    static void Prefix() => shared++;
     static void KeepsIL(ILContext il) { }
-    public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code) => code;
+    static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code) => code;
 
     [Fact]
     public void CheckHooksWalksHarmonyPatchesAndBlocksWhatItCantRead()
     {
-        MethodInfo callee = typeof(AnalysisTests).GetMethod(nameof(Callee));
+        MethodInfo callee = Method(nameof(Callee));
         var harmony = new Harmony("tests.checkhooks");
         try
         {
-            harmony.Patch(callee, prefix: new HarmonyMethod(typeof(AnalysisTests).GetMethod(nameof(Prefix))));
+            harmony.Patch(callee, prefix: new HarmonyMethod(Method(nameof(Prefix))));
             var extras = new List<MethodBase>();
             Assert.Null(HookIntrospection.CheckHooks(callee, extras));
-            Assert.Equal(new MethodBase[] { typeof(AnalysisTests).GetMethod(nameof(Prefix)) }, extras);
+            Assert.Equal(new MethodBase[] { Method(nameof(Prefix)) }, extras);
 
-            harmony.Patch(callee, transpiler: new HarmonyMethod(typeof(AnalysisTests).GetMethod(nameof(Transpiler))));
+            harmony.Patch(callee, transpiler: new HarmonyMethod(Method(nameof(Transpiler))));
             Assert.Equal("transpiled by tests.checkhooks", HookIntrospection.CheckHooks(callee, new List<MethodBase>()));
         }
         finally

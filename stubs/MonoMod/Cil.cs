@@ -67,7 +67,7 @@ namespace MonoMod.Utils
 
 namespace MonoMod.Cil
 {
-    public enum MoveType { Before, AfterLabel, After }
+    public enum MoveType { Before, After }
 
     public sealed class ILLabel
     {

@@ -39,14 +39,12 @@ namespace MonoMod.RuntimeDetour
         {
             Method = from;
             Manipulator = manipulator;
-            ID = config.ID;
             RunsLast = config.After?.Contains("*") == true;
             Apply();
         }
 
         public MethodBase Method { get; }
         public ILContext.Manipulator Manipulator { get; }
-        public string ID { get; }
         public bool IsApplied { get; private set; }
         internal bool RunsLast { get; }
 

@@ -83,9 +83,9 @@ namespace RoR2
         public float regainableHealth;
 
         public float missingHealth => body.maxHealth - health;
-        public float Networkhealth { get => health; set => health = value; }
-        public float Networkshield { get => shield; set => shield = value; }
-        public float NetworkregainableHealth { get => regainableHealth; set => regainableHealth = value; }
+        public float Networkhealth { set => health = value; }
+        public float Networkshield { set => shield = value; }
+        public float NetworkregainableHealth { set => regainableHealth = value; }
 
         void Awake() => body = GetComponent<CharacterBody>();
 

@@ -123,8 +123,11 @@ namespace UnityEngine
 
         public static Vector3 gravity
         {
-            get { Host.CheckMainThread(); return value; }
-            set { Host.CheckMainThread(); Physics.value = value; }
+            get
+            {
+                Host.CheckMainThread();
+                return value;
+            }
         }
     }
 
