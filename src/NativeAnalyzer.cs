@@ -272,17 +272,18 @@ internal sealed class NativeAnalyzer
                     bool write = code.Value == OpCodes.Stsfld.Value ||
                                  (code.Value == OpCodes.Ldsflda.Value && !field.IsInitOnly);
                     // Thread-static fields are per thread and so never count as shared writes.
-                    if (write && field.GetCustomAttributes(typeof(ThreadStaticAttribute), false).Length == 0)
-                    {
-                        string fa = field.DeclaringType?.Assembly.GetName().Name ?? "";
-                        if (!IsBcl(fa)) throw new StaticWriteException(field);
-                    }
+                    if (write && IsSharedStatic(field)) throw new StaticWriteException(field);
                 }
             }
             // The operand is skipped after being read, so i always lands on the next opcode.
             i += size;
         }
     }
+
+    // a static every thread sees, outside the BCL, whose writes are shared mutable state
+    public static bool IsSharedStatic(FieldInfo field) =>
+        field.GetCustomAttributes(typeof(ThreadStaticAttribute), false).Length == 0 &&
+        !IsBcl(field.DeclaringType?.Assembly.GetName().Name ?? "");
 
     private sealed class StaticWriteException : Exception
     {

@@ -139,9 +139,7 @@ internal static class RecalcPatcher
         {
             var field = ((FieldReference)instr.Operand).ResolveReflection();
             touched.Add(field.DeclaringType);
-            bool shared = !field.IsDefined(typeof(ThreadStaticAttribute), false) &&
-                          !NativeAnalyzer.IsBcl(field.DeclaringType.Assembly.GetName().Name);
-            return shared ? PlanBail(il, instr, "store", "writes shared static " + field.DeclaringType.Name + "." + field.Name) : null;
+            return NativeAnalyzer.IsSharedStatic(field) ? PlanBail(il, instr, "store", "writes shared static " + field.DeclaringType.Name + "." + field.Name) : null;
         }
         if ((instr.OpCode != OpCodes.Call && instr.OpCode != OpCodes.Callvirt && instr.OpCode != OpCodes.Newobj) ||
             !(instr.Operand is MethodReference reference))

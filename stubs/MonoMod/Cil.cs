@@ -1,6 +1,7 @@
 // Stand-in for MonoMod.Utils and MonoMod.Cil, which aren't served: the IL editing surface the plugin
 // and R2API use, over Mono.Cecil, and the way back from Cecil references to reflection.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -94,7 +95,7 @@ namespace MonoMod.Cil
     {
         int index;
         // labels marked here that the next emitted instruction takes over
-        ILLabel[] pending = new ILLabel[0];
+        readonly List<ILLabel> pending = new List<ILLabel>();
 
         public ILCursor(ILContext context) { Context = context; }
 
@@ -107,7 +108,7 @@ namespace MonoMod.Cil
             set
             {
                 index = value;
-                pending = new ILLabel[0];
+                pending.Clear();
             }
         }
 
@@ -136,7 +137,7 @@ namespace MonoMod.Cil
         public void MarkLabel(ILLabel label)
         {
             label.Target = Next;
-            pending = pending.Append(label).ToArray();
+            pending.Add(label);
         }
 
         public ILCursor Emit(OpCode opcode, object operand = null)

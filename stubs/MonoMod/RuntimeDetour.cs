@@ -103,6 +103,8 @@ namespace MonoMod.RuntimeDetour
     {
         static readonly Dictionary<MethodBase, List<Detour>> _DetourMap = new Dictionary<MethodBase, List<Detour>>();
         static readonly Type factories = Type.GetType("MonoMod.Core.DetourFactory, 0Harmony", true);
+        static readonly object factory = factories.GetProperty("Current").GetValue(null);
+        static readonly MethodInfo create = factories.GetMethods().First(m => m.Name == "CreateDetour" && m.GetParameters().Length == 4);
 
         readonly IDisposable native;
 
@@ -110,8 +112,6 @@ namespace MonoMod.RuntimeDetour
         {
             Method = from;
             Target = to;
-            object factory = factories.GetProperty("Current").GetValue(null);
-            MethodInfo create = factories.GetMethods().First(m => m.Name == "CreateDetour" && m.GetParameters().Length == 4);
             try
             {
                 native = (IDisposable)create.Invoke(null, new object[] { factory, from, to, true });
