@@ -263,8 +263,11 @@ internal sealed class NativeAnalyzer
                 FieldInfo field = null;
                 try { field = module.ResolveField(token, typeArgs, methodArgs); }
                 catch (Exception) { }
-                // Instance fields and unresolvable field tokens are ignored; only static fields
-                // count as shared state.
+                // A static store or address whose field can't be resolved can't be shown safe, so
+                // it is unsafe like an unresolvable call target.
+                if (field == null && (code.Value == OpCodes.Stsfld.Value || code.Value == OpCodes.Ldsflda.Value))
+                    throw new InvalidOperationException("unresolvable field token 0x" + token.ToString("X8"));
+                // Instance fields are ignored; only static fields count as shared state.
                 if (field != null && field.IsStatic)
                 {
                     if (field.DeclaringType != null) OnTypeTouched?.Invoke(field.DeclaringType);

@@ -153,7 +153,9 @@ public static class ParallelRuntime
     {
         try
         {
-            if (m.IsStatic || m.IsConstructor) m.Invoke(null, stack);
+            if (m.IsStatic) m.Invoke(null, stack);
+            // A constructor site's stack holds only its arguments, so the call builds a new object.
+            else if (m.IsConstructor) ((ConstructorInfo)m).Invoke(stack);
             else
             {
                 // For instance methods stack[0] is the receiver and the rest are the arguments.

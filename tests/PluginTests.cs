@@ -26,6 +26,11 @@ static class Mod
         Tallied += 1;
         if (ParallelRuntime.InParallel) TalliedInParallel += 1;
     }
+
+    public sealed class Tallies
+    {
+        public Tallies(int n) => Tallied += n;
+    }
 }
 
 public class PluginTests
@@ -132,6 +137,16 @@ public class PluginTests
         Assert.Contains("RecalculateStats, CharacterBody.HasBuff: safe", game.Log.ToString());
         Assert.Equal(8, Mod.Tallied);
         Assert.Equal(0, Mod.TalliedInParallel);
+    }
+
+    [Fact]
+    public void DeferredConstructorIsReplayedByBuildingTheObject()
+    {
+        Mod.Tallied = 0;
+        var data = new HolyData();
+        data.Add(HolyData.Kind.Method, o: typeof(Mod.Tallies).GetConstructor(new[] { typeof(int) }), args: new object[] { 3 });
+        ParallelRuntime.RunDeferred(null, data);
+        Assert.Equal(3, Mod.Tallied);
     }
 
     [Fact]
