@@ -153,12 +153,12 @@ namespace HolyHolyHoly
                 instr.OpCode = OpCodes.Call;
                 instr.Operand = il.Import(inParallel);
                 ILCursor cur = new ILCursor(il).Goto(instr, MoveType.After);
-                ILLabel notParallel = cur.DefineLabel();
+                ILLabel parallel = cur.DefineLabel();
                 ILLabel done = cur.DefineLabel();
-                cur.Emit(OpCodes.Brtrue, notParallel);
+                cur.Emit(OpCodes.Brtrue, parallel);
                 cur.Emit(isLoad ? OpCodes.Ldsfld : OpCodes.Stsfld, fr);
                 cur.Emit(OpCodes.Br, done);
-                cur.MarkLabel(notParallel);
+                cur.MarkLabel(parallel);
                 if (isLoad)
                 {
                     cur.Emit(OpCodes.Call, typeof(ParallelRuntime).GetMethod(isStatMods
