@@ -516,7 +516,7 @@ namespace HolyHolyHoly {
             // A detour left over after IL hooks and on-hooks are counted belongs to something this
             // code can't read, so it blocks.
             if (detours > countable) {
-                return $"detoured by a hook that can't be inspected";
+                return "detoured by a hook that can't be inspected";
             }
 
             HarmonyLib.Patches info = InspectHarmony ? Harmony.GetPatchInfo(method) : null;
@@ -526,9 +526,9 @@ namespace HolyHolyHoly {
                 if (info.Transpilers.Count > 0) {
                     return $"transpiled by {string.Join(", ", info.Transpilers.Select(p => p.owner))}";
                 }
-                extras.AddRange(info.Prefixes.Select(p => (MethodBase)p.PatchMethod));
-                extras.AddRange(info.Postfixes.Select(p => (MethodBase)p.PatchMethod));
-                extras.AddRange(info.Finalizers.Select(p => (MethodBase)p.PatchMethod));
+                extras.AddRange(info.Prefixes.Select(p => p.PatchMethod));
+                extras.AddRange(info.Postfixes.Select(p => p.PatchMethod));
+                extras.AddRange(info.Finalizers.Select(p => p.PatchMethod));
             }
 
             return null;

@@ -188,7 +188,7 @@ public static class ParallelRuntime
     {
         if (!NetworkServer.active) return;
         HealthComponent hc = body.healthComponent;
-        if (!(bool)hc) return;
+        if (!hc) return;
         float dMax = body.maxHealth - data.prevMaxHealth;
         float dShield = body.maxShield - data.prevMaxShield;
 

@@ -20,7 +20,7 @@ namespace HolyHolyHoly
         private static FieldInfo statModsField;
         private static FieldInfo customStatsField;
         private static Action<CharacterBody> getStatMods;
-        private static Func<CharacterBody, System.Object> getCustomStats;
+        private static Func<CharacterBody, object> getCustomStats;
         public static bool Active { get; private set; }
         public static MethodInfo GetStatModsMethod { get; private set; }
         /// <summary>
@@ -43,7 +43,7 @@ namespace HolyHolyHoly
                 return;
             }
             getStatMods = (Action<CharacterBody>)Delegate.CreateDelegate(typeof(Action<CharacterBody>), GetStatModsMethod);
-            getCustomStats = (Func<CharacterBody, System.Object>)Delegate.CreateDelegate(typeof(Func<CharacterBody, System.Object>), getCustomStatsMethod);
+            getCustomStats = (Func<CharacterBody, object>)Delegate.CreateDelegate(typeof(Func<CharacterBody, object>), getCustomStatsMethod);
 
             Type[] types;
             try
@@ -113,7 +113,7 @@ namespace HolyHolyHoly
             // fields. The bound keeps the 4-byte token inside the array.
             for (int i = 0; i + 4 < il.Length; i++)
             {
-                if (il[i] != 0x7E && il[i] != 0x80) continue; // ldsfld / stsfld
+                if (il[i] != OpCodes.Ldsfld.Value && il[i] != OpCodes.Stsfld.Value) continue;
                 int token = BitConverter.ToInt32(il, i + 1);
                 if (token == statModsToken || token == customStatsToken) return true;
             }
