@@ -6,11 +6,11 @@ namespace HolyHolyHoly;
 // of the game's statics, and the Set*s queue their side effects instead of running them
 internal sealed class HolyData
 {
+    public bool queued;
     /// <summary>
     /// Each Deferred records its kind and operands so the effect can be replayed later on the main
     /// thread.
     /// </summary>
-    public bool queued;
     public readonly List<Deferred> deferred = new List<Deferred>();
     /// <summary>
     /// Values from before the recalculation; the health replay uses the max health and shield
